@@ -351,7 +351,7 @@ namespace LANamp
 			{
 				try
 				{
-					if (tcpclient != null && tcpclient.Client != null && tcpclient.Available > 0)
+					if (tcpclient != null && tcpclient.Client != null && (tcpclient.Available > 0 || tcpstream.Peek() > -1))
 					{
 						ReceiveSignal();
 						string tcpdata = tcpstream.ReadLine();
