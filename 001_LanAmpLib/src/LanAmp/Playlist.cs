@@ -320,10 +320,9 @@ namespace LANamp
 		private void indexfolder_threaded(object opath)
 		{
 			string path = (string)opath;
-			PlayList newplaylist = new PlayList();
 
 			foreach(string thepath in path.Split(';'))
-				indexfolder(thepath, newplaylist, true);
+				indexfolder(thepath, new PlayList(), true);
 
 			indexForm.Invoke(new MethodInvoker(indexForm.Close));
 		}
