@@ -81,7 +81,7 @@ namespace LanWinAmp
 			Process waitFor = process;
 			do
 				Thread.Sleep(250);
-			while (Window == IntPtr.Zero && waitFor != null && !waitFor.HasExited);
+			while (Window == IntPtr.Zero && !waitFor.HasExited);
 
 			if (Window != IntPtr.Zero && Started != null)
 				Started();
