@@ -212,17 +212,20 @@ namespace LanWinAmp
 
 		public void FadeOut()
 		{
-			IntPtr window = Window;
-			if (window != IntPtr.Zero)
-				Win32.SendMessage(window, Win32.WM_COMMAND, (IntPtr)WINAMP_FADEOUT_STOP, IntPtr.Zero);
+			Send(Win32.WM_COMMAND, WINAMP_FADEOUT_STOP, 0);
 		}
 
 		private int Command(int ipc, int data)
 		{
+			return Send(Win32.WM_USER, data, ipc);
+		}
+
+		private int Send(int message, int wParam, int lParam)
+		{
 			IntPtr window = Window;
 			if (window == IntPtr.Zero)
 				return 0;
-			return (int)Win32.SendMessage(window, Win32.WM_USER, (IntPtr)data, (IntPtr)ipc);
+			return (int)Win32.SendMessage(window, message, (IntPtr)wParam, (IntPtr)lParam);
 		}
 
 		private static string ToTime(int seconds)
