@@ -31,6 +31,10 @@ namespace LanAmpLib.Tests
 			Assert.Equal(new[] { "c" }, clients.Items.Cast<Client>().Select(client => client.Nickname));
 			Assert.Equal("c", clients.NextClient.Nickname);
 			Assert.Equal(1, clients.Items.Cast<Client>().Single().Lives);
+
+			foreach (Client client in clients.Items)
+				clients.Gone(client.IPaddress);
+			Assert.Equal(0, clients.Count);
 		}
 
 		[Fact]
@@ -49,6 +53,10 @@ namespace LanAmpLib.Tests
 			Assert.Equal(1, servers.Count);
 			Assert.Equal("One again", servers.GetServer("ip-1").Name);
 			Assert.Equal(1, servers.GetServer(0).Lives);
+
+			foreach (Server server in servers.Items)
+				servers.Gone(server.IPaddress);
+			Assert.Equal(0, servers.Count);
 		}
 
 		[Fact]

@@ -221,7 +221,7 @@ namespace LANamp
 
 				lock(clients)
 				{
-					result = clients;
+					result = new ArrayList(clients);
 				}
 
 				return result;

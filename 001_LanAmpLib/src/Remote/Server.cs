@@ -93,7 +93,7 @@ namespace LANamp {
 			get {
 				System.Collections.ArrayList tmp = new System.Collections.ArrayList();
 				lock(servers) {
-					tmp = servers;
+					tmp.AddRange(servers);
 				}
 				return tmp;
 			}
