@@ -140,6 +140,7 @@ namespace LanAmpLib.Tests
 		[Fact]
 		public void Job7_NowPlaying()
 		{
+			Lan.Server.Name = "Friday night party in the big meeting room on the third floor, all welcome, bring music";
 			LanAmpClient client = Lan.Connect("Fay");
 			string info = null, next = null;
 			int votes = -1;
@@ -152,6 +153,7 @@ namespace LanAmpLib.Tests
 			Assert.StartsWith("Fay@", next);
 			string before = Lan.Playing;
 			Assert.True(Lan.Until(() => Lan.Playing != before, 2));
+			Lan.Server.Name = "Party";
 			Lan.Leave(client);
 		}
 

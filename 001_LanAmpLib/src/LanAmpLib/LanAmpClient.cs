@@ -418,7 +418,7 @@ namespace LANamp
 				{
 					if (receiver.Available > 0)
 					{
-						bytes = new byte[254];
+						bytes = new byte[receiver.Available];
 						receiver.ReceiveFrom(bytes, ref remoteEndPoint);
 
 						ReceiveSignal();

@@ -387,7 +387,7 @@ namespace LANamp {
 			try {
 				while (udplistener.IsAlive) {
 					if (receiver.Available > 0) {
-						Byte[] receivebytes = new Byte[254];
+						Byte[] receivebytes = new Byte[receiver.Available];
 						EndPoint endpoint = new IPEndPoint(IPAddress.Any, 0);
 						receiver.ReceiveFrom(receivebytes, ref endpoint);
 
