@@ -62,6 +62,10 @@ namespace LanAmpLib.Tests
 			Lan.OnUi(delegate { Lan.Server.Playlist.IndexFolder(later); });
 			Assert.True(Lan.Until(() => client.IndexList.Items.Cast<MusicInfo>().Any(song => song.Filepath.StartsWith(later)), 10));
 
+			int listeners = Threads("TcpListener");
+			client.ConnectedServer = client.ConnectedServer;
+			Assert.True(Lan.Until(() => client.IndexList.Count == Lan.Server.Playlist.Count && Threads("TcpListener") == listeners, 2));
+
 			bool disconnected = false;
 			client.ServerDisconnected += delegate { disconnected = true; };
 			client.ConnectedServer = null;
@@ -187,6 +191,7 @@ namespace LanAmpLib.Tests
 			Lan.Server.Kill();
 			Assert.True(Lan.Until(() => Winamps() == "" && client.Servers.Count == 0, 3));
 			client.Kill();
+
 		}
 
 		/// <summary>The ids of the running stand-in winamp processes.</summary>
@@ -199,6 +204,12 @@ namespace LanAmpLib.Tests
 			string ids = pgrep.StandardOutput.ReadToEnd().Trim();
 			pgrep.WaitForExit();
 			return ids;
+		}
+
+		/// <summary>How many threads of this process have the name.</summary>
+		private static int Threads(string name)
+		{
+			return Directory.GetDirectories("/proc/self/task").Count(task => File.ReadAllText(task + "/comm").Trim() == name);
 		}
 
 		private static string Name(MusicInfo song)

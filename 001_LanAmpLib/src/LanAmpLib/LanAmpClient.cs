@@ -345,13 +345,14 @@ namespace LANamp
 		/// </summary>
 		private void TcpReceiveTransmission()
 		{
-			StreamReader tcpstream = new StreamReader(tcpclient.GetStream());
-			StreamWriter tcpsend = new StreamWriter(tcpclient.GetStream());
-			while (tcplistener.IsAlive && tcpclient != null)
+			TcpClient connection = tcpclient;
+			StreamReader tcpstream = new StreamReader(connection.GetStream());
+			StreamWriter tcpsend = new StreamWriter(connection.GetStream());
+			while (tcplistener.IsAlive && tcpclient == connection)
 			{
 				try
 				{
-					if (tcpclient != null && tcpclient.Client != null && (tcpclient.Available > 0 || tcpstream.Peek() > -1))
+					if (connection.Client != null && (connection.Available > 0 || tcpstream.Peek() > -1))
 					{
 						ReceiveSignal();
 						string tcpdata = tcpstream.ReadLine();
