@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using LANamp;
+using LanWinAmp;
 using Xunit;
 
 namespace LanAmpLib.Tests
@@ -192,6 +193,14 @@ namespace LanAmpLib.Tests
 			Assert.True(Lan.Until(() => Winamps() == "" && client.Servers.Count == 0, 3));
 			client.Kill();
 
+			object crash = null;
+			AppDomain.CurrentDomain.UnhandledException += delegate (object sender, UnhandledExceptionEventArgs e) { crash = e.ExceptionObject; };
+			string path = Environment.GetEnvironmentVariable("WINAMP_PATH");
+			Environment.SetEnvironmentVariable("WINAMP_PATH", "/bin/true");
+			for (int i = 0; i < 300; i++)
+				new Winamp().Start();  // exits before its window appears
+			Environment.SetEnvironmentVariable("WINAMP_PATH", path);
+			Assert.False(Lan.Until(() => crash != null, 1));
 		}
 
 		/// <summary>The ids of the running stand-in winamp processes.</summary>

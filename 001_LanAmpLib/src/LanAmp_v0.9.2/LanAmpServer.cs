@@ -159,10 +159,10 @@ namespace LANamp {
 
 		private void InitWinamp() {
 			winamp = new Winamp();
-			winamp.Start();
-
 			winamp.Exited += new Winamp.StateChangeEvent(winamp_Exited);
 			winamp.Started += new Winamp.StateChangeEvent(winamp_Started);
+
+			winamp.Start();
 		}
 
 		private void winamp_Started() {

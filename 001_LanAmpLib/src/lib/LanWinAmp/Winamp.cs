@@ -64,21 +64,21 @@ namespace LanWinAmp
 
 			try
 			{
-				process.WaitForInputIdle(10000);
+				started.WaitForInputIdle(10000);
 			}
 			catch (InvalidOperationException)
 			{
 			}
 
-			Thread waiter = new Thread(new ThreadStart(WaitForWindow));
+			Thread waiter = new Thread(new ParameterizedThreadStart(WaitForWindow));
 			waiter.Name = "WinampStart";
 			waiter.IsBackground = true;
-			waiter.Start();
+			waiter.Start(started);
 		}
 
-		private void WaitForWindow()
+		private void WaitForWindow(object started)
 		{
-			Process waitFor = process;
+			Process waitFor = (Process)started;
 			do
 				Thread.Sleep(250);
 			while (Window == IntPtr.Zero && !waitFor.HasExited);
