@@ -20,11 +20,11 @@ namespace WinAmpSDK
 	{
 		IntPtr hInst;			// the dll instance where the dialog resource is.
 		Int32 dlgID;				// resource id of the dialog box.
+		proc dlgProc;				// the dialog's window procedure.
 		[MarshalAs(UnmanagedType.LPStr)]	// name to be displayed as the item name.
 	    String name;			// name of the item.
 		Int32 where;				// where to put it.
 		Int32 _id;					// id of the preferences item (dynamically allocated id - do not change)
-		[MarshalAs(UnmanagedType.LPStruct)]
 		IntPtr next;				// pointer to the next prefs structure, if any.
 
 		[UnmanagedFunctionPointer( CallingConvention.StdCall)]
@@ -78,8 +78,7 @@ namespace WinAmpSDK
 
 	public struct convertSetPriority
 	{
-		[MarshalAs(UnmanagedType.LPStruct ) ]
-	    convertFileStruct cfs;
+	    IntPtr cfs;				// pointer to the convertFileStruct.
 		Int32 priority;
 	}
 
