@@ -426,6 +426,7 @@ namespace LANamp
 						recievedString = enc.GetString(bytes).TrimEnd('\0');
 						string[] data = recievedString.Split('\0');
 						string version;
+						string winampversion;
 						string clientname;
 						string clienthostname;
 						string clientserver;
@@ -436,21 +437,21 @@ namespace LANamp
 								if (data.Length < 2)
 									continue;
 								version = (data.Length > 4) ? data[4].Trim() : "(unknown)";
-								clientname = (data.Length > 3) ? data[3].Trim() : "";
-								clienthostname = (data.Length > 2) ? data[2].Trim() : "(anonymous)";
+								clienthostname = (data.Length > 3) ? data[3].Trim() : "";
+								clientname = (data.Length > 2) ? data[2].Trim() : "(anonymous)";
 								clientserver = data[1].Trim();
-								Console.WriteLine("Alive: " + clienthostname + "@" + clientname + " (" + remoteEndPoint.ToString() + ") v" + version + " / " + clientserver);
-								clients.Alive(remoteEndPoint, clientserver, clienthostname, clientname, version);
+								Console.WriteLine("Alive: " + clientname + "@" + clienthostname + " (" + remoteEndPoint.ToString() + ") v" + version + " / " + clientserver);
+								clients.Alive(remoteEndPoint, clientserver, clientname, clienthostname, version);
 								break;
 							case "LANamp-SERVERONLINE":
 								if (data.Length < 2)
 									continue;
-								version = (data.Length > 4) ? data[4].Trim() : "(unknown)";
-								clientname = (data.Length > 3) ? data[3].Trim() : "(unknown)";
+								winampversion = (data.Length > 4) ? data[4].Trim() : "(unknown)";
+								version = (data.Length > 3) ? data[3].Trim() : "(unknown)";
 								clienthostname = (data.Length > 2) ? data[2].Trim() : "";
 								clientserver = data[1].Trim();
-								Console.WriteLine("ServerAlive: " + clientserver + "@" + clienthostname + " (" + remoteEndPoint.ToString() + ") v" + clientname + "-" + version);
-								servers.Alive(remoteEndPoint, clientserver, clienthostname, clientname, version);
+								Console.WriteLine("ServerAlive: " + clientserver + "@" + clienthostname + " (" + remoteEndPoint.ToString() + ") v" + version + "-" + winampversion);
+								servers.Alive(remoteEndPoint, clientserver, clienthostname, version, winampversion);
 								break;
 							case "LANamp-BYEBYE":
 								Client c = clients.GetClient(remoteEndPoint);

@@ -352,12 +352,12 @@ namespace LANamp {
 							case "LANamp-CONNECT":
 								if (data.Length < 2)
 									break;
-								string localip = data[1].Trim();
-								string wav = data.Length > 4 ? data[4].Trim() : "(unknown)";
-								string port = data.Length > 3 ? data[3].Trim() : "";
+								string serverip = data[1].Trim();
+								string version = data.Length > 4 ? data[4].Trim() : "(unknown)";
+								string hostname = data.Length > 3 ? data[3].Trim() : "";
 								string nick = data.Length > 2 ? data[2].Trim() : "(anonymous)";
-								Console.WriteLine("TCP Connect: " + nick + "@" + port + " (" + endpoint.ToString() + ") v" + wav);
-								clients.Alive(endpoint, localip, nick, port, wav);
+								Console.WriteLine("TCP Connect: " + nick + "@" + hostname + " (" + endpoint.ToString() + ") v" + version);
+								clients.Alive(endpoint, serverip, nick, hostname, version);
 								Client c = clients.NewConnection(socket);
 								if (c == null) {
 									Console.Out.WriteLine("ERROR: " + Client.ToIP(socket.RemoteEndPoint));
@@ -413,15 +413,15 @@ namespace LANamp {
 							case "LANamp-ANNOUNCE":
 								if (data.Length < 2)
 									break;
-								string localip = data[1].Trim();
-								if (localip != self.IPaddress)
+								string serverip = data[1].Trim();
+								if (serverip != self.IPaddress)
 									break;
 
-								string wav = data.Length > 4 ? data[4].Trim() : "(unknown)";
-								string port = data.Length > 3 ? data[3].Trim() : "";
+								string version = data.Length > 4 ? data[4].Trim() : "(unknown)";
+								string hostname = data.Length > 3 ? data[3].Trim() : "";
 								string nick = data.Length > 2 ? data[2].Trim() : "(anonymous)";
-								Console.WriteLine("Alive: " + nick + "@" + port + " (" + endpoint.ToString() + ") v" + wav);
-								clients.Alive(endpoint, localip, nick, port, wav);
+								Console.WriteLine("Alive: " + nick + "@" + hostname + " (" + endpoint.ToString() + ") v" + version);
+								clients.Alive(endpoint, serverip, nick, hostname, version);
 								break;
 
 							case "LANamp-SKIPVOTE":
