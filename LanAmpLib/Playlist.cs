@@ -378,8 +378,8 @@ namespace LANamp
 					UpdateLocation("Folder:");
 					UpdateFolder(path);
 
-					string path2 = path;
-					int wut = 1;
+					string lastFolder = path;
+					int fileNumber = 1;
 					int total = newlist.Items.Count;
 
 					ResetProgress(total);
@@ -387,16 +387,16 @@ namespace LANamp
 					ArrayList unusables = new ArrayList(50);
 					foreach(MusicInfo file in newlist.Items)
 					{
-						SetProgress(wut);
-						SetTotalProgress(10 + (int)(170*((double)wut / (double)total)));
+						SetProgress(fileNumber);
+						SetTotalProgress(10 + (int)(170*((double)fileNumber / (double)total)));
 
-						wut++;
+						fileNumber++;
 
 						path = new FileInfo(file.Filepath).DirectoryName;
 
-						if(path != path2)
+						if(path != lastFolder)
 						{
-							path2 = path;
+							lastFolder = path;
 							UpdateFolder(path);
 						}
 
@@ -417,18 +417,18 @@ namespace LANamp
 					UpdateLocation("File:");
 
 					//Do removal
-					wut = 1;
+					fileNumber = 1;
 					ResetProgress(total);
 					foreach(MusicInfo file in unusables)
 					{
-						SetProgress(wut);
-						SetTotalProgress(180 + (int)(10*((double)wut / (double)total)));
+						SetProgress(fileNumber);
+						SetTotalProgress(180 + (int)(10*((double)fileNumber / (double)total)));
 
 						UpdateFolder(file.Filepath);
 
 						newlist.Remove(file);
 
-						wut++;
+						fileNumber++;
 					}
 
 					unusables = null;
