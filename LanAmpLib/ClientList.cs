@@ -320,19 +320,17 @@ namespace LANamp
 		{
 			get
 			{
-				int result;
+				int result = 0;
 
 				lock(clients)
 				{
-					int skip = 0;
 					foreach(Client client in clients)
 					{
 						if(client.SkipVote)
 						{
-							skip = skip + 1;
+							result = result + 1;
 						}
 					}
-					result = skip;
 				}
 
 				return result;

@@ -108,7 +108,7 @@ namespace LANamp
 			get { return watchedserver; }
 			set
 			{
-				if ((object)watchedserver != (object)value)
+				if (watchedserver != value)
 				{
 					watchedserver = value;
 					ampclient_WatchedServerChanged();
@@ -591,7 +591,7 @@ namespace LANamp
 
 		private void servers_ServerGone(Server server)
 		{
-			if ((object)server == (object)connectedserver)
+			if (server == connectedserver)
 				ConnectedServer = null;
 		}
 
@@ -599,7 +599,7 @@ namespace LANamp
 		{
 			bool found = false;
 			foreach (Server server in Servers.Items)
-				if ((object)server == (object)watchedserver)
+				if (server == watchedserver)
 					found = true;
 			if (!found && watchedserver != null)
 				WatchedServer = null;

@@ -104,7 +104,7 @@ namespace LANamp {
 					doSkip = false;
 					winamp.FadeOut();
 				} else {
-					if (clients.Count > 0 && (float)clients.SkipVoteCount / (float)clients.Count > 0.5) {
+					if (clients.Count > 0 && (float)clients.SkipVoteCount / clients.Count > 0.5) {
 						doSkip = true;
 					}
 				}

@@ -388,7 +388,7 @@ namespace LANamp
 					foreach(MusicInfo file in newlist.Items)
 					{
 						SetProgress(fileNumber);
-						SetTotalProgress(10 + (int)(170*((double)fileNumber / (double)total)));
+						SetTotalProgress(10 + (int)(170*((double)fileNumber / total)));
 
 						fileNumber++;
 
@@ -422,7 +422,7 @@ namespace LANamp
 					foreach(MusicInfo file in unusables)
 					{
 						SetProgress(fileNumber);
-						SetTotalProgress(180 + (int)(10*((double)fileNumber / (double)total)));
+						SetTotalProgress(180 + (int)(10*((double)fileNumber / total)));
 
 						UpdateFolder(file.Filepath);
 
@@ -508,9 +508,7 @@ namespace LANamp
 				if(playlist.Count > 0)
 				{
 					Random rand = new Random();
-					MusicInfo file = (MusicInfo)playlist[rand.Next(playlist.Count)];
-
-					result = file;
+					result = (MusicInfo)playlist[rand.Next(playlist.Count)];
 				}
 				else
 					result = null;

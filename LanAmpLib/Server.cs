@@ -102,15 +102,14 @@ namespace LANamp {
 		public void TimeOut() {
 			System.Collections.ArrayList toBeKilled = new System.Collections.ArrayList();
 			int f;
-			Server s, kill;
+			Server s;
 			lock(servers) {
 				for(f=servers.Count; f>0; f--) {
 					s = servers[f-1] as Server;
 					s.Lives -= 1;
 					if (s.Lives <= 0) {
-						kill = s;
 						servers.Remove(s);
-						toBeKilled.Add(kill);
+						toBeKilled.Add(s);
 					}
 				}
 			}
@@ -131,10 +130,7 @@ namespace LANamp {
 		int lives;
 		
 		static public string ToIP(EndPoint ep) {
-			string ipaddress = ep.ToString();
-			char[] delimc = {':'};
-			ipaddress = ipaddress.Split(delimc)[0];
-			return ipaddress;
+			return ep.ToString().Split(':')[0];
 		}
 		
 		public Server(string IPaddress, string Name, string Hostname, string Version, string WinampVersion, int Lives) 
