@@ -2,7 +2,7 @@ using System;
 using System.Runtime.InteropServices;
 
 // Summary:
-//		Contains the win AMP specific declarations
+//		Contains the Winamp specific declarations
 // 
 namespace WinAmpSDK
 {
