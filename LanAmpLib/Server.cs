@@ -130,7 +130,7 @@ namespace LANamp {
 		int lives;
 		
 		static public string ToIP(EndPoint ep) {
-			return ep.ToString().Split(':')[0];
+			return Client.ToIP(ep);
 		}
 		
 		public Server(string IPaddress, string Name, string Hostname, string Version, string WinampVersion, int Lives) 
